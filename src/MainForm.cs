@@ -48,6 +48,7 @@ namespace Bririlix
             apps.MultiSelect = false;
             apps.HideSelection = false;
             apps.BorderStyle = BorderStyle.FixedSingle;
+            apps.ShowItemToolTips = true;
             apps.ItemActivate += async (sender, e) => await OpenSelected();
             apps.SelectedIndexChanged += (sender, e) => open.Enabled = apps.SelectedItems.Count == 1;
 
