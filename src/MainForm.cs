@@ -172,6 +172,8 @@ namespace Bririlix
                 if (Json.Has(ticket, "relay"))
                 {
                     Tunnel t = await Task.Run(() => Tunnel.Open(ticket));
+                    // If the window closed meanwhile, its close handler has already run.
+                    if (IsDisposed) { t.Dispose(); return; }
                     // Once added to the list, the tunnel is disposed by housekeeping or on close,
                     // even if the launch below throws.
                     tunnels.Add(t);
@@ -196,7 +198,7 @@ namespace Bririlix
                     MessageBox.Show(this, ex.Message, "Bririlix", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     LoggedOut = true;
                     Close();
-                    return;
+                    if (LoggedOut) return; // FormClosing clears it when the close is declined
                 }
             }
             catch (Exception ex)
