@@ -36,8 +36,8 @@ namespace Bririlix
                 Text = "Welcome, " + api.FullName,
                 Font = new Font("Segoe UI Semibold", 13f), AutoSize = true, Location = new Point(20, 16)
             };
-            var who = new LinkLabel { Text = "Log out", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(448, 22) };
-            who.LinkClicked += (sender, e) => { LoggedOut = true; Close(); };
+            var logOut = new LinkLabel { Text = "Log out", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(448, 22) };
+            logOut.LinkClicked += (sender, e) => { LoggedOut = true; Close(); };
 
             var icons = new ImageList { ImageSize = new Size(48, 48), ColorDepth = ColorDepth.Depth32Bit };
             icons.Images.Add(SystemIcons.Application.ToBitmap()); // generic icon for published apps
@@ -84,7 +84,7 @@ namespace Bririlix
                 catch (Exception ex) { Log.Write("Auto-start could not be changed: " + ex.Message); }
             };
 
-            Controls.AddRange(new Control[] { hello, who, apps, open, status, autoStart, update });
+            Controls.AddRange(new Control[] { hello, logOut, apps, open, status, autoStart, update });
             FillApps();
             //See whether a newer version is out, without slowing the window down
             Shown += async (sender, e) => await CheckUpdate();
