@@ -152,7 +152,6 @@ namespace Bririlix
 
         async Task OpenSelected()
         {
-            // --- validation: refuse while busy, refuse if nothing is chosen ---
             if (apps.SelectedItems.Count != 1 || !apps.Enabled) return;
             var app = (AppInfo)apps.SelectedItems[0].Tag;
             // Disabling the list doubles as the busy flag checked above, so a double-click and a
@@ -162,13 +161,11 @@ namespace Bririlix
             status.Text = "Opening " + app.Name + "...";
             try
             {
-                // --- step one: the ticket ---
                 var ticket = await Task.Run(() => api.RequestTicket(app.Id));
                 string host = Json.Str(Json.Obj(ticket, "connect"), "host", "");
                 // If the ticket has no port, 3389 is used; a missing host becomes an empty string.
                 int port = Json.Int(Json.Obj(ticket, "connect"), "port", 3389);
 
-                // --- step two: the tunnel, if this ticket calls for one ---
                 if (Json.Has(ticket, "relay"))
                 {
                     Tunnel t = await Task.Run(() => Tunnel.Open(ticket));
@@ -183,7 +180,6 @@ namespace Bririlix
                     port = t.Port;
                 }
 
-                // --- step three: hand the remote-app file to windows ---
                 Launcher.Launch(ticket, settings, host, port);
                 status.Text = app.Name + " is starting in its own window.";
             }
